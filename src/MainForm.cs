@@ -52,7 +52,7 @@ namespace Dradatia.AddDoc {
         public MainForm(string initialFolder, string initialDocument, string initialModel, bool includeArticle83) {
             Text = "АС-ЕПЕП — Доказателства и модели (add_doc trial)";
             try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
-            Width = 760; Height = 245; MinimumSize = new Size(760, 225); AutoSize = true; AutoSizeMode = AutoSizeMode.GrowAndShrink;
+            Width = 760; Height = 245; MinimumSize = new Size(760, 225);
             FormBorderStyle = FormBorderStyle.None; StartPosition = FormStartPosition.CenterScreen; Font = new Font("Segoe UI", 9F);
             BackColor = Color.FromArgb(68,136,204);
             Padding = new Padding(2);
@@ -132,6 +132,15 @@ namespace Dradatia.AddDoc {
             // Four auto-size rows hold the folder, the document, the model with the checkbox, and
             // the action strip.
             for (int r = 0; r < 4; r++) panel.RowStyles.Add(new RowStyle(SizeType.AutoSize));
+            // The strip under the white table shows the remaining free runs and the last run's
+            // status. It is added first so that it docks below the table.
+            FlowLayoutPanel statusStrip = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 19,
+                FlowDirection = FlowDirection.LeftToRight, WrapContents = false, Padding = new Padding(10,1,0,0) };
+            foreach (Label label in new[] { licenseLabel, statusLabel }) {
+                label.AutoSize = true; label.ForeColor = Color.White; label.Font = new Font("Segoe UI", 8F);
+                statusStrip.Controls.Add(label);
+            }
+            Controls.Add(statusStrip);
             Controls.Add(panel); Controls.Add(titleBar);
             AddLabel(panel, "➤ Работна папка:", 0);
             folderBox.Dock = DockStyle.Fill;
