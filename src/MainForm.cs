@@ -725,14 +725,13 @@ namespace Dradatia.AddDoc {
         }
         /// <summary>
         /// Returns the index just past "):" when titles follow. Otherwise it returns the index past
-        /// ")", as in "(0)". If neither is found it returns the line length. The "):" search runs
-        /// first because a bookmark title can itself contain ")".
+        /// ")", as in "(0)". If neither is found it returns the line length. The first ")" after
+        /// the label always closes its count, so a ")" in a later title or label is never taken.
         /// </summary>
         private static int FindMetadataLabelEnd(string text, int start) {
-            int prefix = text.IndexOf("):", start, StringComparison.Ordinal);
-            if (prefix >= 0) return prefix + 2;
             int bracket = text.IndexOf(')', start);
-            return bracket >= 0 ? bracket + 1 : text.Length;
+            if (bracket < 0) return text.Length;
+            return bracket + 1 < text.Length && text[bracket + 1] == ':' ? bracket + 2 : bracket + 1;
         }
         private void LoadPortableSelection() {
             try {

@@ -17,12 +17,13 @@ namespace Dradatia.AddDoc {
       var model = ReadArgument(args, "--model");
       var article83 = args.Any(arg => string.Equals(arg, "--article83", StringComparison.OrdinalIgnoreCase));
       // Positional fallback only when --folder is absent and the first argument is not a flag,
-      // e.g. "C:\Target doc.pdf".
+      // e.g. "C:\Target doc.pdf". The document is positional only in the same case, so the value
+      // of a leading --folder is never taken as the document.
       if (string.IsNullOrWhiteSpace(folder) && args.Length > 0 && !args[0].StartsWith("--")) {
         folder = args[0];
       }
 
-      if (string.IsNullOrWhiteSpace(document) && args.Length > 1 && !args[1].StartsWith("--")) {
+      if (string.IsNullOrWhiteSpace(document) && args.Length > 1 && !args[0].StartsWith("--") && !args[1].StartsWith("--")) {
         document = args[1];
       }
 
