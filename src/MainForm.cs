@@ -219,7 +219,8 @@ namespace Dradatia.AddDoc {
                     if (stream == null) return null;
                     // The stream-backed image is copied into a Bitmap so the result does not
                     // depend on the stream closing.
-                    using (Bitmap source = new Bitmap(Image.FromStream(stream))) {
+                    using (Image decoded = Image.FromStream(stream))
+                    using (Bitmap source = new Bitmap(decoded)) {
                         int minX = source.Width, minY = source.Height, maxX = -1, maxY = -1;
                         for (int y = 0; y < source.Height; y++) {
                             for (int x = 0; x < source.Width; x++) {
@@ -291,7 +292,8 @@ namespace Dradatia.AddDoc {
             tabs.TabPages.Add(CreateTextHelpPage("4. Формати",
                 "ФОРМАТИ, КОИТО ПРИЛОЖЕНИЕТО ОПИСВА\r\n\r\nPDF, DOCX, TXT, RTF, CSV, JSON, XML, JPG/JPEG, PNG, TIF/TIFF, BMP и GIF.\r\n\r\nРаботният документ, в който се добавя описанието, е във формат DOCX.\r\n\r\nФОРМАТИ ПО ЧЛ. 31 ОТ НАРЕДБА № 6/2017\r\n\r\nJPEG, TIFF, PNG, GIF, MP3, WMA, AVI, MP4, MPEG и WMV. При КЕП се отчитат и изискванията за вграден или прикачен подпис посредством PKCS#7/ATS. Компресията не трябва да води до загуба или промяна на изходната информация, а електронните документи не следва да се изпращат криптирани.\r\n\r\nВажно: обработването от add_doc.exe не гарантира приемане от конкретен съд. Проверете актуалните технически изисквания на ЕПЕП, допустимия размер и изискванията за електронен подпис."));
             help.Controls.Add(tabs);
-            help.ShowDialog(this);
+            // A form shown with ShowDialog is only hidden when it closes, so it is disposed here.
+            using (help) help.ShowDialog(this);
         }
         private static TabPage CreateHelpPage(string title, string instructions, string resourceName) {
             TabPage page = new TabPage(title) { Padding = new Padding(8) };
