@@ -6,7 +6,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows.Forms;
 using System.IO.Compression;
-using System.Runtime.InteropServices;
 using System.Drawing.Drawing2D;
 using System.Reflection;
 using System.Text;
@@ -17,6 +16,8 @@ using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using System.Globalization;
 using UglyToad.PdfPig;
+using UglyToad.PdfPig.Content;
+using UglyToad.PdfPig.Outline;
 
 namespace Dradatia.AddDoc {
     internal sealed class MainForm : Form {
@@ -534,7 +535,7 @@ namespace Dradatia.AddDoc {
             // This returns 0 only when at least one file was described. Any exception is written
             // to a log beside the executable, since no UI is shown here.
             try { int added; ApplyDescription(folder, document, model, includeArticle83, out added); return added > 0 ? 0 : 1; }
-            catch (Exception ex) { try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appl_doc-error.log"), ex.ToString(), System.Text.Encoding.UTF8); } catch { } return 1; }
+            catch (Exception ex) { try { File.WriteAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "appl_doc-error.log"), ex.ToString(), Encoding.UTF8); } catch { } return 1; }
         }
         private static string DescribeFile(string path) {
             FileInfo info = new FileInfo(path);
@@ -559,17 +560,17 @@ namespace Dradatia.AddDoc {
         private static PdfDetails ReadPdfDetails(string path) {
             PdfDetails result = new PdfDetails();
             try {
-                using (UglyToad.PdfPig.PdfDocument document = UglyToad.PdfPig.PdfDocument.Open(path)) {
+                using (PdfDocument document = PdfDocument.Open(path)) {
                     result.Pages = document.NumberOfPages.ToString();
-                    UglyToad.PdfPig.Outline.Bookmarks bookmarks;
+                    Bookmarks bookmarks;
                     // The false argument is passed as the second parameter of TryGetBookmarks.
                     // GetNodes returns nested nodes as well, so titles from every outline level
                     // are listed in one flat list.
                     if (document.TryGetBookmarks(out bookmarks, false))
-                        foreach (UglyToad.PdfPig.Outline.BookmarkNode node in bookmarks.GetNodes()) if (!string.IsNullOrWhiteSpace(node.Title)) result.Bookmarks.Add(node.Title.Trim());
-                    IReadOnlyList<UglyToad.PdfPig.Content.EmbeddedFile> embedded;
+                        foreach (BookmarkNode node in bookmarks.GetNodes()) if (!string.IsNullOrWhiteSpace(node.Title)) result.Bookmarks.Add(node.Title.Trim());
+                    IReadOnlyList<EmbeddedFile> embedded;
                     if (document.Advanced.TryGetEmbeddedFiles(out embedded))
-                        foreach (UglyToad.PdfPig.Content.EmbeddedFile item in embedded) if (!string.IsNullOrWhiteSpace(item.Name)) result.Attachments.Add(item.Name.Trim());
+                        foreach (EmbeddedFile item in embedded) if (!string.IsNullOrWhiteSpace(item.Name)) result.Attachments.Add(item.Name.Trim());
                 }
                 return result;
             } catch { return ReadPdfDetailsFallback(path); }
