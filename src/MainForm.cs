@@ -202,7 +202,7 @@ namespace Dradatia.AddDoc {
             panel.Controls.Add(actionPanel, 0, 3); panel.SetColumnSpan(actionPanel, 2);
         }
         private static Button CreateTitleButton(string text) {
-            Button b = new Button {
+            Button button = new Button {
                 Text = text,
                 Width = 38, Height = 34, Margin = new Padding(0), FlatStyle = FlatStyle.Flat,
                 BackColor = Color.FromArgb(68, 136, 204),
@@ -210,9 +210,9 @@ namespace Dradatia.AddDoc {
                 Font = new Font("Segoe MDL2 Assets", 9F), TabStop = false,
                 Cursor = Cursors.Hand
             };
-            b.FlatAppearance.BorderSize = 0;
-            b.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 81, 139);
-            return b;
+            button.FlatAppearance.BorderSize = 0;
+            button.FlatAppearance.MouseOverBackColor = Color.FromArgb(30, 81, 139);
+            return button;
         }
         private static Image LoadEmbeddedLogo() {
             try {
@@ -539,19 +539,19 @@ namespace Dradatia.AddDoc {
         }
         private static string DescribeFile(string path) {
             FileInfo info = new FileInfo(path);
-            string d = Path.GetFileName(path) + " , Р-р: " + FormatSize(info.Length);
+            string description = Path.GetFileName(path) + " , Р-р: " + FormatSize(info.Length);
             if (info.Extension.Equals(".pdf", StringComparison.OrdinalIgnoreCase)) {
                 PdfDetails details = ReadPdfDetails(path);
-                d += ", стр. " + details.Pages;
-                d += ", Bookmarks: " + FormatNamedItems(details.Bookmarks);
-                d += ", Attachments: " + FormatNamedItems(details.Attachments);
+                description += ", стр. " + details.Pages;
+                description += ", Bookmarks: " + FormatNamedItems(details.Bookmarks);
+                description += ", Attachments: " + FormatNamedItems(details.Attachments);
             }
             else if (new[] { ".jpg", ".jpeg", ".png", ".tif", ".tiff", ".bmp", ".gif" }.Contains(info.Extension.ToLowerInvariant())) {
                 // Image.FromFile reads the header and holds the file until disposed. The using
                 // block releases it before the next file.
-                using (Image image = Image.FromFile(path)) d += "; изображение: " + image.Width + "×" + image.Height + " px";
+                using (Image image = Image.FromFile(path)) description += "; изображение: " + image.Width + "×" + image.Height + " px";
             }
-            return d;
+            return description;
         }
         /// <summary>
         /// Any PdfPig failure, such as an encrypted or damaged file, falls back to a rough page
@@ -815,7 +815,7 @@ namespace Dradatia.AddDoc {
         /// the check that failed. The temp folder is always deleted.
         /// </summary>
         internal static int RunSelfTest() {
-            string temp = Path.GetTempPath(), folder = Path.Combine(temp, "add_doc_self_test_" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetTempPath(), "add_doc_self_test_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder); string document = Path.Combine(folder, "test.docx");
             try {
                 using (ZipArchive zip = ZipFile.Open(document, ZipArchiveMode.Create)) {
