@@ -563,10 +563,9 @@ namespace Dradatia.AddDoc {
                 using (PdfDocument document = PdfDocument.Open(path)) {
                     result.Pages = document.NumberOfPages.ToString();
                     Bookmarks bookmarks;
-                    // The false argument is passed as the second parameter of TryGetBookmarks.
                     // GetNodes returns nested nodes as well, so titles from every outline level
                     // are listed in one flat list.
-                    if (document.TryGetBookmarks(out bookmarks, false))
+                    if (document.TryGetBookmarks(out bookmarks, allowContainerNode: false))
                         foreach (BookmarkNode node in bookmarks.GetNodes()) if (!string.IsNullOrWhiteSpace(node.Title)) result.Bookmarks.Add(node.Title.Trim());
                     IReadOnlyList<EmbeddedFile> embedded;
                     if (document.Advanced.TryGetEmbeddedFiles(out embedded))
